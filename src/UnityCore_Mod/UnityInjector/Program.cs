@@ -90,12 +90,12 @@ namespace UnityInjector
 
         public static MethodDefinition GetMethodDefinition(TypeDefinition t, string methodName)
         {
-            return t.Methods.Cast<MethodDefinition>().Where(m => m.Name == methodName).FirstOrDefault();
+            return t.Methods.Where(m => m.Name == methodName).FirstOrDefault();
         }
 
         public static MethodDefinition[] GetMethodDefinitions(TypeDefinition t, string methodName)
         {
-            return t.Methods.Cast<MethodDefinition>().Where(m => m.Name == methodName).ToArray();
+            return t.Methods.Where(m => m.Name == methodName).ToArray();
         }
 
 
